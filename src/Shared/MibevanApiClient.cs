@@ -5,6 +5,32 @@ using System.Text.Json.Serialization;
 
 namespace Mibevan.Core.Services
 {
+    public sealed record TranslationLanguage(string Code, string Name);
+
+    public sealed record FormalTranslationSegmentRequest(
+        Guid TranscriptID,
+        string SourceLanguageCode,
+        string Text,
+        string SourceTextFingerprint,
+        DateTimeOffset RecognitionStartedAt,
+        long StartMilliseconds,
+        long EndMilliseconds,
+        Guid InputID,
+        Guid RecordingID,
+        Guid? RecognitionRunID,
+        string Label,
+        string ColorHex);
+
+    public sealed record FormalTranslationReusableBlock(
+        List<Guid> SourceTranscriptIDs,
+        string SourceTextFingerprint,
+        string SourceLanguageCode,
+        string TargetLanguageCode,
+        string TranslatedText,
+        string Provider,
+        bool IsPassThrough,
+        string? ReuseToken);
+
     public sealed class RealtimeTranslationResponse
     {
         [JsonPropertyName("translatedText")]

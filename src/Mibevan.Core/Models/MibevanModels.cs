@@ -1,5 +1,7 @@
 namespace Mibevan.Core.Models;
 
+public sealed record CreditBalance(long AvailableMilliseconds);
+
 public enum InputKind
 {
     Application,
@@ -35,7 +37,8 @@ public enum MibevanSessionRole
 {
     Source,
     Translation,
-    Subtitle
+    Subtitle,
+    Teacher
 }
 
 public enum RecognitionRunMode

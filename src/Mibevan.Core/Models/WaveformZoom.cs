@@ -1,5 +1,7 @@
 namespace Mibevan.Core.Models;
 
+public sealed record SubtitleTimingViewport(long CenterMilliseconds, long SpanMilliseconds);
+
 public static class WaveformZoom
 {
     public static bool SupportsTranscriptBars(MibevanSessionType type, MibevanSessionRole role, bool isEditing) =>

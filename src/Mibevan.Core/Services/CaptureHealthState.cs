@@ -1,7 +1,5 @@
 namespace Mibevan.Core.Services;
 
-public enum CaptureHealthAction { None, Recover, Stop }
-
 public sealed class CaptureHealthState
 {
     private readonly object gate = new();

@@ -4,6 +4,14 @@ using System.Text.Json;
 
 namespace Mibevan.Core.Services;
 
+public sealed record PendingCreditCompletion(
+    Guid Id,
+    string Server,
+    string OwnerId,
+    string ReservationId,
+    long ConsumedMilliseconds,
+    bool Cancelled);
+
 /// <summary>サーバへ送信する前の利用時間完了要求を同一パスで直列に保存する。</summary>
 public sealed class CreditCompletionJournal
 {

@@ -214,7 +214,7 @@ public static class SubtitleEditingService
                     written.Count == 1
                         && token.StartMilliseconds is not null
                         && token.EndMilliseconds is not null
-                        ? TranscriptTimingQuality.Actual
+                        ? TranscriptTimingQuality.SourceToken
                         : TranscriptTimingQuality.Estimated,
                     item.Id,
                     index++,
@@ -351,7 +351,7 @@ public static class SubtitleEditingService
         var characters = new List<SubtitleTimedCharacter>();
         var previousOld = 0;
         var previousNew = 0;
-        foreach (var pair in pairs.Append((source.Count, target.Count)))
+        foreach (var pair in pairs.Append((Source: source.Count, Target: target.Count)))
         {
             if (pair.Target > previousNew)
             {

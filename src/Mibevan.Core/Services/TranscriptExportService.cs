@@ -6,6 +6,18 @@ using Mibevan.Core.Serialization;
 
 namespace Mibevan.Core.Services;
 
+public sealed record SubtitleExportSettings(
+    SubtitleExportLanguage Language,
+    int CharactersPerLine,
+    int MaximumLineCount,
+    bool ReplacesJapanesePunctuation,
+    string? TargetLanguageCode,
+    bool SplitsTranslationBlocks,
+    bool PreservesCueBoundaries,
+    bool RemovesBackchannels);
+
+public sealed record SubtitleCue(long StartMilliseconds, long EndMilliseconds, string Text);
+
 public static class TranscriptExportService
 {
     private sealed record TimedGlyph(string Text, long StartMilliseconds, long EndMilliseconds);
@@ -670,7 +682,7 @@ public static class TranscriptExportService
         {
             var chars = Graphemes(NormalizeNewlines(span.Text));
             if (chars.Count is 0) continue;
-            if (span.Kind == TranscriptEditSpanKind.Unchanged
+            if (span.Kind == TranscriptEditSpanKind.Original
                 && span.SourceCharacterStartIndex is { } sourceStart
                 && span.SourceCharacterEndIndex is { } sourceEnd
                 && sourceStart >= 0 && sourceEnd <= tokens.Count && sourceStart < sourceEnd)

@@ -7,6 +7,14 @@ using Mibevan.Core.Models;
 
 namespace Mibevan.Core.Services;
 
+public sealed record AcpRecognition(
+    string Text,
+    long StartMilliseconds,
+    long EndMilliseconds,
+    double? Confidence,
+    AcpRecognitionMetadata Acp,
+    RecognitionLanguage? Language = null);
+
 public sealed class AcpRecognitionClient : IAsyncDisposable
 {
     private static readonly Uri Endpoint = new("wss://acp-api.amivoice.com/v1/nolog/");

@@ -3,6 +3,8 @@ using System.Text.Json.Serialization;
 
 namespace Mibevan.Core.Models;
 
+public sealed record SubtitleSessionMetadata(Guid SourceSessionID, Guid ArtifactOwnerSessionID);
+
 public sealed class MibevanSession {
     public double? PlaybackGain { get; set; }
     public long? MediaTrimStartMilliseconds { get; set; }

@@ -2,6 +2,8 @@ using System.Text.Json.Serialization;
 
 namespace Mibevan.Core.Models;
 
+public sealed record SessionBanner(string Message, SessionBannerKind Kind);
+
 public sealed class SessionBannerStore {
     private readonly Dictionary<Guid, SessionBanner> values = new();
 

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Mibevan.Core.Models;
 
 public static class MediaRecognitionResultMessage {
@@ -24,7 +26,30 @@ public static class MediaRecognitionResultMessage {
     }
 }
 
-public sealed class SubtitleCueTiming {
+public sealed record SubtitleTimedCharacter(
+    string Text,
+    long StartMilliseconds,
+    long EndMilliseconds,
+    TranscriptTimingQuality Quality,
+    Guid? SourceID = null,
+    int? SourceCharacterIndex = null,
+    int? SourceTokenIndex = null);
+
+public sealed record SubtitleTimingBoundary(int Offset, long LeftEnd, long RightStart);
+
+public sealed record SubtitleTimingMap(
+    List<SubtitleTimedCharacter> Characters,
+    List<SubtitleTimingBoundary> Boundaries)
+{
+    [JsonIgnore]
+    public string Text => string.Concat(Characters.Select(value => value.Text));
+}
+
+public sealed record SubtitleCueTiming(
+    long ReferenceStartMilliseconds,
+    long ReferenceDurationMilliseconds,
+    SubtitleTimingMap Offsets)
+{
     public Guid? SourceTranscriptID { get; set; }
     public Guid? SourceEditRevisionID { get; set; }
     public long? FineStartMilliseconds { get; set; }
@@ -33,4 +58,10 @@ public sealed class SubtitleCueTiming {
     public long DisplayEndMilliseconds { get; set; }
     public bool ContinuesPrevious { get; set; }
     public bool ContinuesNext { get; set; }
+    public bool IsTimeAdjusted { get; init; }
+    public long? OriginalStartMilliseconds { get; init; }
+    public long? OriginalEndMilliseconds { get; init; }
+
+    [JsonIgnore]
+    public string Text => Offsets.Text;
 }
