@@ -13,7 +13,7 @@ public static class TranslationIdempotencyKey
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(raw))[..16];
         hash[6] = (byte)((hash[6] & 0x0f) | 0x50);
         hash[8] = (byte)((hash[8] & 0x3f) | 0x80);
-        return new Guid(hash);
+        return new Guid(hash, bigEndian: true);
     }
 
     public static Guid CreateFormal(
