@@ -15,7 +15,7 @@ namespace Mibevan.Core.Services;
 
 public sealed class AcpAsyncRecognitionClient : IDisposable
 {
-    private static readonly Uri Endpoint = new("https://acp-api-async.amivoice.com/v2/recognitions");
+    private static Uri Endpoint => new(Environment.GetEnvironmentVariable("MIBEVAN_ACP_ASYNC_ENDPOINT") ?? "https://acp-api-async.amivoice.com/v2/recognitions");
     private readonly HttpClient httpClient;
     private readonly bool ownsHttpClient;
 

@@ -17,7 +17,7 @@ public sealed record AcpRecognition(
 
 public sealed class AcpRecognitionClient : IAsyncDisposable
 {
-    private static readonly Uri Endpoint = new("wss://acp-api.amivoice.com/v1/nolog/");
+    private static Uri Endpoint => new(Environment.GetEnvironmentVariable("MIBEVAN_ACP_ENDPOINT") ?? "wss://acp-api.amivoice.com/v1/nolog/");
     private WebSocket socket;
     private readonly Func<WebSocket> recoverySocketFactory;
     private Func<CancellationToken, Task<string>>? recoveryKeyProvider;
