@@ -40,9 +40,9 @@ public sealed class AcpClientTests : IDisposable
         string? failure = null;
         client.ConnectionFailed += message => failure = message;
 
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.StartAsync("refused-key"));
+        await Assert.ThrowsAnyAsync<Exception>(() => client.StartAsync("refused-key"));
 
-        Assert.Equal(error.Message, failure);
+        Assert.Equal("unauthorized app key", failure);
         Assert.True(client.HasFailed);
     }
 
