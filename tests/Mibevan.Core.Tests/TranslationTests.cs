@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 using Mibevan.Core.Models;
 using Mibevan.Core.Serialization;
