@@ -38,7 +38,6 @@ static class Samples
         Title = "会議",
         SessionType = MibevanSessionType.Media,
         SessionRole = MibevanSessionRole.Source,
-        DurationMilliseconds = 60_000,
         Transcripts = [.. items]
     };
 }
