@@ -26,6 +26,10 @@ public class TranscriptEditTests
 
         item.Edit = edit;
         Assert.Same(edit, TranscriptEditAligner.Save(item, "今日は雨です"));
+        item.Edit = TranscriptEditAligner.Save(item, "今日は曇りです")!;
+        var third = TranscriptEditAligner.Save(item, "明日は雨です")!;
+        Assert.Equal(["今日は雨です", "今日は曇りです"], third.Revisions.Select(revision => revision.Text));
+        Assert.Equal(edit.Spans.Select(span => span.Text), third.Revisions[0].Spans.Select(span => span.Text));
         Assert.Null(TranscriptEditAligner.Save(Timed(), "今日は晴れです"));
     }
 

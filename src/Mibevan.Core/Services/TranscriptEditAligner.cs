@@ -25,7 +25,16 @@ public static class TranscriptEditAligner
             SourceStartMilliseconds = item.StartMilliseconds,
             SourceEndMilliseconds = item.EndMilliseconds,
             TimingQuality = quality,
-            Revisions = [],
+            Revisions = item.Edit is null
+                ? []
+                : [.. item.Edit.Revisions.Select(Clone), new TranscriptEditRevision
+                {
+                    Id = Guid.NewGuid(),
+                    Text = item.Edit.Text,
+                    Spans = item.Edit.Spans.Select(Clone).ToList(),
+                    TimingQuality = item.Edit.TimingQuality,
+                    CreatedAt = item.Edit.UpdatedAt
+                }],
             UpdatedAt = now ?? DateTimeOffset.UtcNow
         };
     }
