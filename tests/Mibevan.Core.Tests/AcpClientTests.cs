@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
 using Mibevan.Core.Models;
 using Mibevan.Core.Services;
 
@@ -44,6 +47,61 @@ public sealed class AcpClientTests : IDisposable
 
         Assert.Equal("unauthorized app key", failure);
         Assert.True(client.HasFailed);
+    }
+
+    [Fact]
+    public async Task RealtimeFinalResultErrorReleasesTheUtteranceForAVocabularyReload()
+    {
+        var port = AcpStandIn.FreePort();
+        using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        listener.Start();
+        var starts = new List<string>();
+        async Task Serve()
+        {
+            using var socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            var buffer = new byte[64 * 1024];
+            var answered = false;
+            Task Send(string text) => socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, default);
+            while (await socket.ReceiveAsync(buffer, default) is { MessageType: not WebSocketMessageType.Close } received)
+            {
+                var command = Encoding.UTF8.GetString(buffer, 0, received.Count);
+                if (received.MessageType == WebSocketMessageType.Binary && !answered)
+                {
+                    answered = true;
+                    await Send("S 0");
+                    await Send("U {\"text\":\"こん\"}");
+                    await Send("A {\"text\":\"\",\"code\":\"!\",\"message\":\"recognition failed\"}");
+                }
+                else if (command.StartsWith("s "))
+                {
+                    starts.Add(command);
+                    await Send("s");
+                }
+                else if (command == "e") await Send("e");
+            }
+        }
+        _ = Serve();
+        var previous = Environment.GetEnvironmentVariable("MIBEVAN_ACP_ENDPOINT");
+        await using var client = new AcpRecognitionClient();
+        var errors = new List<string>();
+        var interim = new List<string>();
+        var failed = new SemaphoreSlim(0);
+        client.ErrorOccurred += message => { errors.Add(message); failed.Release(); };
+        client.InterimUpdated += interim.Add;
+
+        Environment.SetEnvironmentVariable("MIBEVAN_ACP_ENDPOINT", $"ws://127.0.0.1:{port}/v1/nolog/");
+        try { await client.StartAsync(AcpStandIn.AppKey); }
+        finally { Environment.SetEnvironmentVariable("MIBEVAN_ACP_ENDPOINT", previous); }
+        await client.SendAudioAsync(AcpStandIn.Pcm((100, true)));
+        Assert.True(await failed.WaitAsync(TimeSpan.FromSeconds(10)));
+        await client.UpdateVocabularyAsync("音声").WaitAsync(TimeSpan.FromSeconds(10));
+        await client.FinishAsync();
+
+        Assert.Equal(["recognition failed"], errors);
+        Assert.Equal(["こん", ""], interim);
+        Assert.Equal(2, starts.Count);
+        Assert.Contains("profileWords=\"音声\"", starts[1]);
+        Assert.False(client.HasFailed);
     }
 
     [Fact]

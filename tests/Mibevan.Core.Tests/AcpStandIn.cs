@@ -10,12 +10,18 @@ public sealed class AcpStandIn : IDisposable
     public const string AppKey = "stand-in-key";
     readonly Process process;
 
-    public AcpStandIn()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
+
+    public AcpStandIn()
+    {
+        var port = FreePort();
 
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;

@@ -588,6 +588,7 @@ public sealed class AcpRecognitionClient : IAsyncDisposable
                 }
 
                 var recognitionRejected = response.IsConfidenceThresholdRejection;
+                var recognitionFailed = false;
 
                 if (!string.IsNullOrEmpty(response.Code) || !string.IsNullOrEmpty(response.Message))
                 {
@@ -602,11 +603,11 @@ public sealed class AcpRecognitionClient : IAsyncDisposable
                             break;
                         }
                         ErrorOccurred?.Invoke(!string.IsNullOrEmpty(response.Message) ? response.Message : response.Code ?? "認識結果を取得できませんでした");
-                        break;
+                        recognitionFailed = true;
                     }
                 }
 
-                if (recognitionRejected || !string.IsNullOrEmpty(response.Text))
+                if (!recognitionFailed && (recognitionRejected || !string.IsNullOrEmpty(response.Text)))
                 {
                     var tokens = response.Results?.FirstOrDefault();
                     ResultReceived?.Invoke(new AcpRecognition(
