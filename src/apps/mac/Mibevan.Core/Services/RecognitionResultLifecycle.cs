@@ -20,7 +20,7 @@ public static class RecognitionResultSegmenter
         var maximum = counts.Max(item => item.Count);
         var candidates = counts.Where(item => item.Count == maximum).ToArray();
         if (candidates.Length == 1) return candidates[0].Label;
-        return string.IsNullOrWhiteSpace(values[0]) ? fallback : values[0];
+        return string.IsNullOrWhiteSpace(values[0]) ? fallback : candidates[0].Label;
     }
 
     public static IReadOnlyList<AcpRecognition> Split(AcpRecognition recognition, RecognitionLanguage language)
