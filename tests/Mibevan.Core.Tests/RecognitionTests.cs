@@ -6,7 +6,7 @@ namespace Mibevan.Core.Tests;
 public class RecognitionTests
 {
     static AcpRecognition Recognition(string text, params AcpRecognitionToken[] tokens) =>
-        new(text, 0, 6000, 0.9, new AcpRecognitionMetadata { UtteranceID = "u1", Tokens = [.. tokens] });
+        new(text, 0, 6000, 0.9, new AcpRecognitionMetadata { UtteranceID = "u1", Tokens = [.. tokens] }, RecognitionLanguage.Japanese);
 
     [Fact]
     public void SplitCutsLongJapaneseResultsAtTokenSentenceEnds()
@@ -23,7 +23,7 @@ public class RecognitionTests
         Assert.Equal([(40, 0L, 3900L, 8), (20, 4000L, 5900L, 4)],
             parts.Select(part => (part.Text.Length, part.StartMilliseconds, part.EndMilliseconds, part.Acp.Tokens.Count)));
         Assert.EndsWith("。", parts[0].Text);
-        Assert.Equal(("u1", 4000L), (parts[1].Acp.UtteranceID, parts[1].Acp.DetectedStartMilliseconds));
+        Assert.Equal(("u1", 4000L, RecognitionLanguage.Japanese), (parts[1].Acp.UtteranceID, parts[1].Acp.DetectedStartMilliseconds, parts[1].Language));
     }
 
     [Fact]

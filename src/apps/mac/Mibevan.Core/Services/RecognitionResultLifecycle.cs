@@ -144,7 +144,7 @@ public static class RecognitionResultSegmenter
             DetectedEndMilliseconds = end,
             Tokens = tokens,
             RawResponseJSON = source.Acp.RawResponseJSON,
-        });
+        }, source.Language);
 
     private static List<string> Graphemes(string text)
     {
