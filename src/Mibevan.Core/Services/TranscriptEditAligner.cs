@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using Mibevan.Core.Models;
 
 namespace Mibevan.Core.Services;

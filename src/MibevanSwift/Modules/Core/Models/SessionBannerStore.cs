@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Mibevan.Core.Models;
 
 public sealed record SessionBanner(string Message, SessionBannerKind Kind);
