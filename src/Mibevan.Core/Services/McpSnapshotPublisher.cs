@@ -48,13 +48,13 @@ public sealed class McpSnapshotPublisher
     {
         while (true)
         {
-            byte[] json; long observedGeneration; string temporary;
+            byte[] json; long observedGeneration;
             lock (gate)
             {
                 if (pending is null) { running = false; return; }
                 json = pending; pending = null; observedGeneration = generation;
             }
-            temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 File.WriteAllBytes(temporary, json);

@@ -81,10 +81,9 @@ public static class TranscriptEditAligner
             var nextSource = matchIndex < matches.Count ? matches[matchIndex].Source : source.Count;
             var nextTarget = matchIndex < matches.Count ? matches[matchIndex].Target : target.Count;
             var text = string.Concat(target.GetRange(targetIndex, nextTarget - targetIndex));
-            var end = nextSource;
-            var kind = end > cursor ? TranscriptEditSpanKind.Replacement : TranscriptEditSpanKind.Insertion;
-            spans.Add(MakeInsertionOrReplacement(text, cursor, end, source, item, kind));
-            cursor = end;
+            var kind = nextSource > cursor ? TranscriptEditSpanKind.Replacement : TranscriptEditSpanKind.Insertion;
+            spans.Add(MakeInsertionOrReplacement(text, cursor, nextSource, source, item, kind));
+            cursor = nextSource;
             targetIndex = nextTarget;
         }
         var quality = spans.All(value => value.TimingQuality == TranscriptTimingQuality.SourceToken)
@@ -123,11 +122,11 @@ public static class TranscriptEditAligner
         while (prefix < source.Count && prefix < target.Count && source[prefix] == target[prefix])
             result.Add((prefix, prefix++));
 
-        var source_end = source.Count - 1;
-        var target_end = target.Count - 1;
+        var sourceEnd = source.Count - 1;
+        var targetEnd = target.Count - 1;
         var suffix = new List<(int, int)>();
-        while (source_end >= prefix && target_end >= prefix && source[source_end] == target[target_end])
-            suffix.Add((source_end--, target_end--));
+        while (sourceEnd >= prefix && targetEnd >= prefix && source[sourceEnd] == target[targetEnd])
+            suffix.Add((sourceEnd--, targetEnd--));
         suffix.Reverse();
         result.AddRange(suffix);
         return result;
