@@ -338,14 +338,14 @@ public static class TranscriptExportService
                 var first = source[0];
                 var last = source[^1];
                 var start = Math.Max(item.StartMilliseconds, first.StartMilliseconds);
-                var end_ = Math.Max(start + 1, Math.Min(
+                var cueEnd = Math.Max(start + 1, Math.Min(
                     Math.Max(item.EndMilliseconds, start + 1),
                     last.EndMilliseconds));
                 var text = FormattedSubtitleText(
                     WrappedText(source.Select(value => value.Text).ToArray(), charactersPerLine, maximumLineCount),
                     settings.ReplacesJapanesePunctuation);
                 if (text.Length > 0 && text != "、" && text != "。")
-                    cues.Add(new SubtitleCue(Math.Max(0L, start), end_, text));
+                    cues.Add(new SubtitleCue(Math.Max(0L, start), cueEnd, text));
             }
             cursor = end;
         }
@@ -394,15 +394,15 @@ public static class TranscriptExportService
         var maximumUnitsPerCue = Math.Max(
             minimumUnitsPerCue,
             fasterNonLatinMaximum);
-        var catalogueCueCount = (units.Count + preferredMaximumUnitsPerCue - 1)
+        var preferredCueCount = (units.Count + preferredMaximumUnitsPerCue - 1)
             / preferredMaximumUnitsPerCue;
         var speedCueCountLimit = Math.Max(1, units.Count / maximumUnitsPerCue);
-        var targetCueCount = catalogueCueCount <= speedCueCountLimit
-            ? catalogueCueCount
+        var targetCueCount = preferredCueCount <= speedCueCountLimit
+            ? preferredCueCount
             : Math.Max(1, speedCueCountLimit);
         targetCueCount = Math.Clamp(targetCueCount, 1, units.Count);
 
-        var cueCount = Math.Min(maximumUnitsPerCue, units.Count / targetCueCount);
+        var minimumUnitsPerSegment = Math.Min(maximumUnitsPerCue, units.Count / targetCueCount);
         var idealUnitsPerCue = Math.Max(
             preferredMaximumUnitsPerCue,
             (units.Count + targetCueCount - 1) / targetCueCount);
@@ -420,11 +420,11 @@ public static class TranscriptExportService
 
             var remainingUnits = units.Count - cursor;
             var minimumEnd = Math.Max(
-                cueCount,
+                minimumUnitsPerSegment,
                 remainingUnits - ((remainingCueCount - 1) * idealUnitsPerCue));
             var maximumEnd = Math.Min(
                 idealUnitsPerCue,
-                remainingUnits - ((remainingCueCount - 1) * cueCount));
+                remainingUnits - ((remainingCueCount - 1) * minimumUnitsPerSegment));
             var idealEnd = Math.Clamp(
                 (remainingUnits + remainingCueCount - 1) / remainingCueCount,
                 minimumEnd,
