@@ -572,7 +572,7 @@ public sealed class AcpRecognitionClient : IAsyncDisposable
                 var interim = Decode(body);
                 if (interim?.Text is { Length: > 0 } text)
                 {
-                    InterimUpdated?.Invoke(interim.Text);
+                    InterimUpdated?.Invoke(text);
                 }
                 break;
             case 'A':
@@ -609,22 +609,22 @@ public sealed class AcpRecognitionClient : IAsyncDisposable
 
                 if (!recognitionFailed && (recognitionRejected || !string.IsNullOrEmpty(response.Text)))
                 {
-                    var tokens = response.Results?.FirstOrDefault();
+                    var result = response.Results?.FirstOrDefault();
                     ResultReceived?.Invoke(new AcpRecognition(
                         recognitionRejected ? "" : response.Text,
-                        (epochTimelineOffsetMilliseconds + tokens?.StartTime) ?? lastStartMilliseconds,
-                        (epochTimelineOffsetMilliseconds + tokens?.EndTime) ?? lastEndMilliseconds,
-                        tokens?.Confidence,
+                        (epochTimelineOffsetMilliseconds + result?.StartTime) ?? lastStartMilliseconds,
+                        (epochTimelineOffsetMilliseconds + result?.EndTime) ?? lastEndMilliseconds,
+                        result?.Confidence,
                         new AcpRecognitionMetadata
                         {
                             EventType = kind.ToString(),
                             UtteranceID = response.UtteranceID,
                             ResponseText = response.Text,
-                            ResultText = tokens?.Text,
+                            ResultText = result?.Text,
                             Code = response.Code,
                             Message = response.Message,
-                            RuleName = tokens?.RuleName,
-                            Tokens = tokens?.Tokens?.Select(token =>
+                            RuleName = result?.RuleName,
+                            Tokens = result?.Tokens?.Select(token =>
                             {
                                 return new AcpRecognitionToken
                                 {
@@ -812,7 +812,7 @@ public sealed class AcpRecognitionClient : IAsyncDisposable
 
     private async Task CloseAsync(CancellationToken token)
     {
-        Task? receive;
+        Task? reload;
         lock (stateGate)
         {
             closing = true;
@@ -820,12 +820,12 @@ public sealed class AcpRecognitionClient : IAsyncDisposable
             transitionCancellation?.Cancel();
             foreach (var waiter in vocabularyWaiters) waiter.Task.TrySetCanceled();
             vocabularyWaiters.Clear();
-            receive = reloadTask;
+            reload = reloadTask;
         }
         lifetime.Cancel();
-        if (receive is not null)
+        if (reload is not null)
         {
-            await receive;
+            await reload;
         }
 
         await sendGate.WaitAsync(token);
