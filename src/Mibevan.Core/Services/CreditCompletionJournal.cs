@@ -24,9 +24,9 @@ public sealed class CreditCompletionJournal
 
     public static string OwnerId(string accessToken)
     {
-        var payload = accessToken.Split('.');
-        if (payload.Length != 3) throw new InvalidDataException("利用時間の送信元アカウントを確認できません。");
-        var encoded = payload[1].Replace('-', '+').Replace('_', '/');
+        var parts = accessToken.Split('.');
+        if (parts.Length != 3) throw new InvalidDataException("利用時間の送信元アカウントを確認できません。");
+        var encoded = parts[1].Replace('-', '+').Replace('_', '/');
         using var document = JsonDocument.Parse(Convert.FromBase64String(encoded
             .PadRight((encoded.Length + 3) / 4 * 4, '=')));
         var owner = document.RootElement.GetProperty("sub").GetString();

@@ -48,11 +48,11 @@ public sealed class TranscriptSessionHistory
             return null;
 
         var change = history.Changes[redo ? history.Cursor : history.Cursor - 1];
-        var restore = redo ? change.Before : change.After;
+        var expected = redo ? change.Before : change.After;
         var target = redo ? change.After : change.Before;
         var ids = change.Before.Select(item => item.Id).Union(change.After.Select(item => item.Id)).ToHashSet();
         var actual = current.Where(item => ids.Contains(item.Id)).ToDictionary(item => item.Id, Json);
-        if (actual.Count != restore.Count || restore.Any(item => actual.GetValueOrDefault(item.Id) != item.Json))
+        if (actual.Count != expected.Count || expected.Any(item => actual.GetValueOrDefault(item.Id) != item.Json))
         {
             sessions.Remove(sessionID);
             return null;
